@@ -27,9 +27,9 @@ public static class LicenseActivationResultParser
             var status = statusRaw switch
             {
                 "active" => LicenseActivationStatus.Active,
-                "limit_reached" => LicenseActivationStatus.LimitReached,
+                "limit_reached" => LicenseActivationStatus.DeviceLimit,
                 "expired" => LicenseActivationStatus.Expired,
-                "invalid" => LicenseActivationStatus.Invalid,
+                "invalid" => LicenseActivationStatus.InvalidKey,
                 _ => LicenseActivationStatus.Unknown,
             };
 

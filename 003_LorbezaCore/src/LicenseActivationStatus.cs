@@ -17,4 +17,7 @@ public enum LicenseActivationStatus
 
     /// <summary>Сервер не ответил.</summary>
     ServerUnavailable,
+
+    /// <summary>Ответ сервера не разобран.</summary>
+    Unknown,
 }
