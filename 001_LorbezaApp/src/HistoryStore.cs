@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Lorbeza.App.ViewModels;
 
 namespace Lorbeza.App;
 

@@ -1,5 +1,3 @@
-using Lorbeza.App.ViewModels;
-
 namespace Lorbeza.App;
 
 public sealed record LicenseInfo(string Key, LicenseStatus Status, DateTime ActivatedAt, string Detail)
@@ -10,7 +8,7 @@ public sealed record LicenseInfo(string Key, LicenseStatus Status, DateTime Acti
     public int MaxDevices { get; init; }
     public DateTime LastServerCheckUtc { get; init; }
     /// <summary>
-    /// Only Active and OfflineGrace count as usable; every other status blocks.
+    /// Only Active and Offline count as usable; every other status blocks.
     /// </summary>
-    public bool Usable => Status is LicenseStatus.Active or LicenseStatus.OfflineGrace;
+    public bool Usable => Status is LicenseStatus.Active or LicenseStatus.Offline;
 }

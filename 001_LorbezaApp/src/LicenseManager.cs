@@ -88,7 +88,7 @@ public sealed class LicenseManager
                         MaxDevices = act.MaxDevices,
                         LastServerCheckUtc = now,
                     },
-                    LicenseActivationStatus.LimitReached => new LicenseInfo(
+                    LicenseActivationStatus.DeviceLimit => new LicenseInfo(
                         key,
                         LicenseStatus.LimitReached,
                         DateTime.Now,

@@ -5,12 +5,6 @@ using Lorbeza.Core;
 
 namespace Lorbeza.App;
 
-public enum MeetingSpeakerSide
-{
-    Others,
-    You,
-}
-
 public sealed record MeetingCaption(
     MeetingSpeakerSide Side,
     DateTime Time,

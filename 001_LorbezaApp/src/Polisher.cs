@@ -50,7 +50,7 @@ public sealed class Polisher : IDisposable
             }
 
             var candidate = polished.Trim();
-            return AIPolishGuard.Sane(candidate, text) ?? candidate;
+            return AIPolishGuard.Sane(candidate, text) ?? text;
         }
         catch (HttpRequestException)
         {
