@@ -28,6 +28,8 @@ public sealed class DictationSession : IAsyncDisposable
     private static readonly int[] ModifierKeys = [0x10, 0x11, 0x12, 0x5B, 0x5C, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5];
 
     private readonly object _sync = new();
+    // Events reach the thread that built the session (the UI thread in the shell).
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
     private readonly Transcriber _transcriber;
     private readonly Options _options;
     private readonly PressStateMachine _machine = new();
@@ -67,14 +69,14 @@ public sealed class DictationSession : IAsyncDisposable
     public IReadOnlyList<string> EnumerateMicrophones()
     {
         var names = WasapiCapture.DeviceNames();
-        MicrophonesEnumerated?.Invoke(names);
+        Raise(() => MicrophonesEnumerated?.Invoke(names));
         return names;
     }
 
     public void SetDevice(int index)
     {
         _deviceIndex = index;
-        DeviceSelected?.Invoke(index);
+        Raise(() => DeviceSelected?.Invoke(index));
     }
 
     /// <summary>Ставит глобальный хоткей; без него сессия работает от кнопки записи.</summary>
@@ -86,7 +88,7 @@ public sealed class DictationSession : IAsyncDisposable
         }
         catch (Exception error)
         {
-            Notice?.Invoke($"Глобальный хоткей недоступен ({error.Message}) — используйте кнопку записи");
+            Raise(() => Notice?.Invoke($"Глобальный хоткей недоступен ({error.Message}) — используйте кнопку записи"));
         }
         // The controller announces the state once the session is installed.
         State = "idle";
@@ -131,15 +133,15 @@ public sealed class DictationSession : IAsyncDisposable
     internal bool HandleKey(int virtualKey, HotkeyModifiers modifiers, bool down)
     {
         var pressed = new HotkeySpec(virtualKey, modifiers);
-        if (down && !ModifierKeys.Contains(virtualKey)) RawKeyPressed?.Invoke(pressed.ToString());
+        if (down && !ModifierKeys.Contains(virtualKey)) Raise(() => RawKeyPressed?.Invoke(pressed.ToString()));
         if (down && pressed == _options.ModeHotkey)
         {
-            ChangeModeRequested?.Invoke();
+            Raise(() => ChangeModeRequested?.Invoke());
             return true;
         }
         if (down && _options.ModeHotkeys.FirstOrDefault(pair => pair.Value == pressed).Key is { } modeId)
         {
-            ModeRequested?.Invoke(modeId);
+            Raise(() => ModeRequested?.Invoke(modeId));
             return true;
         }
 
@@ -213,7 +215,7 @@ public sealed class DictationSession : IAsyncDisposable
         catch (Exception error)
         {
             lock (_sync) _machine.Reset();
-            Notice?.Invoke("Микрофон недоступен: " + error.Message);
+            Raise(() => Notice?.Invoke("Микрофон недоступен: " + error.Message));
             SetState(error is DeviceInvalidatedException ? "device_lost" : "error");
         }
     }
@@ -242,11 +244,12 @@ public sealed class DictationSession : IAsyncDisposable
         {
             lock (_sync) _machine.Reset();
             StopCapture();
-            Notice?.Invoke("Микрофон отключён: " + error.Message);
+            Raise(() => Notice?.Invoke("Микрофон отключён: " + error.Message));
             SetState("device_lost");
             return;
         }
-        LevelChanged?.Invoke(_meter.RmsLinear, _meter.PeakLinear);
+        var (rms, peak) = (_meter.RmsLinear, _meter.PeakLinear);
+        Raise(() => LevelChanged?.Invoke(rms, peak));
     }
 
     /// <summary>Stops the capture and returns everything recorded.</summary>
@@ -291,21 +294,27 @@ public sealed class DictationSession : IAsyncDisposable
             var text = (await _transcriber.TranscribeAsync(AudioProcessing.Normalize(AudioProcessing.TrimSilence(audio)))).Trim();
             // Noise such as "(music)" is no dictation: nothing goes to the clipboard for it.
             if (TextProcessing.IsHallucination(text)) text = string.Empty;
-            DictationFinished?.Invoke(new DictationResult(text, audio.Length / (double)SampleRate, recordingPath));
-            if (text.Length > 0) TextReady?.Invoke(text);
+            Raise(() => DictationFinished?.Invoke(new DictationResult(text, audio.Length / (double)SampleRate, recordingPath)));
+            if (text.Length > 0) Raise(() => TextReady?.Invoke(text));
             SetState("idle");
         }
         catch (Exception error)
         {
-            Notice?.Invoke("Ошибка распознавания: " + error.Message);
+            Raise(() => Notice?.Invoke("Ошибка распознавания: " + error.Message));
             SetState("error");
         }
+    }
+
+    private void Raise(Action raise)
+    {
+        if (_context is null) raise();
+        else _context.Post(_ => raise(), null);
     }
 
     private void SetState(string state)
     {
         State = state;
-        StateChanged?.Invoke(state);
+        Raise(() => StateChanged?.Invoke(state));
     }
 
     public ValueTask DisposeAsync()

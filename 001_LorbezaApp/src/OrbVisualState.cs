@@ -14,4 +14,7 @@ public enum OrbVisualState
 
     /// <summary>Ошибка.</summary>
     Error,
+
+    /// <summary>Диктовка завершена.</summary>
+    Done,
 }

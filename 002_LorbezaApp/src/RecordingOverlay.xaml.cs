@@ -53,7 +53,7 @@ public partial class RecordingOverlay : Window
             ApplyLayout();
             ShowOverlay();
         }
-        else if (surface == OverlaySurface.Thinking) { _thinking = true; _expanded = false; ExpandedDot.Opacity = 1.0; _timer.Stop(); ApplyLayout(); ShowOverlay(); }
+        else if (surface == OverlaySurface.Processing) { _thinking = true; _expanded = false; ExpandedDot.Opacity = 1.0; _timer.Stop(); ApplyLayout(); ShowOverlay(); }
         else
         {
             _thinking = false;
@@ -127,7 +127,7 @@ public partial class RecordingOverlay : Window
     {
         // Thinking takes precedence over expanded and idle when choosing both the panel and the
         // size.
-        var idle = _surface == OverlaySurface.Idle;
+        var idle = _surface == OverlaySurface.Hidden;
         IdlePanel.Visibility = idle && !_expanded ? Visibility.Visible : Visibility.Collapsed;
         ThinkingPanel.Visibility = _thinking ? Visibility.Visible : Visibility.Collapsed;
         CompactPanel.Visibility = !idle && !_thinking && !_expanded ? Visibility.Visible : Visibility.Collapsed;
@@ -165,6 +165,7 @@ public partial class RecordingOverlay : Window
 
     private void SetRecordingButtons(bool visible)
     {
+        RecordingButtons.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void WaveArea_Click(object sender, System.Windows.Input.MouseButtonEventArgs e) => Expand_Click(sender, e);

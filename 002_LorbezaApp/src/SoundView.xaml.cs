@@ -43,13 +43,13 @@ public partial class SoundView : UserControl
         // Writes the current checkbox and slider to config before the test sound plays. The save
         // is not awaited.
         ApplyToConfig();
-        AppSounds.Play(UiSound.Start);
+        AppSounds.Play(UiSound.RecordStart);
     }
 
     private void TestStop_Click(object sender, RoutedEventArgs e)
     {
         ApplyToConfig();
-        AppSounds.Play(UiSound.Stop);
+        AppSounds.Play(UiSound.RecordStop);
     }
 
     private async void ApplyToConfig()

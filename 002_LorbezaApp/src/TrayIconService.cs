@@ -15,11 +15,11 @@ public sealed class TrayIconService : IDisposable
 
     public TrayIconService(
         AppController controller,
-        Action openMain,
-        Action openHistory,
-        Action openSettings,
-        Action openDiagnostics,
-        Func<Task> exit)
+        Action onOpenMainWindow,
+        Action onOpenHistory,
+        Action onOpenSettings,
+        Action onOpenDiagnostics,
+        Func<Task> onExit)
     {
         _controller = controller;
         _icon = new NotifyIcon
@@ -28,7 +28,7 @@ public sealed class TrayIconService : IDisposable
             Visible = true,
             Text = "Lorbeza"
         };
-        _icon.DoubleClick += (_, _) => openMain();
+        _icon.DoubleClick += (_, _) => onOpenMainWindow();
 
         _ruItem = new ToolStripMenuItem("Русский", null, async (_, _) => await SwitchLanguage("ru"));
         _enItem = new ToolStripMenuItem("English", null, async (_, _) => await SwitchLanguage("en"));
@@ -37,15 +37,15 @@ public sealed class TrayIconService : IDisposable
         {
             Renderer = new DarkMenuRenderer()
         };
-        menu.Items.Add("Открыть Lorbeza", null, (_, _) => openMain());
-        menu.Items.Add("История", null, (_, _) => openHistory());
-        menu.Items.Add("Настройки", null, (_, _) => openSettings());
-        menu.Items.Add("Диагностика", null, (_, _) => openDiagnostics());
+        menu.Items.Add("Открыть Lorbeza", null, (_, _) => onOpenMainWindow());
+        menu.Items.Add("История", null, (_, _) => onOpenHistory());
+        menu.Items.Add("Настройки", null, (_, _) => onOpenSettings());
+        menu.Items.Add("Диагностика", null, (_, _) => onOpenDiagnostics());
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(_ruItem);
         menu.Items.Add(_enItem);
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Выход", null, async (_, _) => await exit());
+        menu.Items.Add("Выход", null, async (_, _) => await onExit());
         _icon.ContextMenuStrip = menu;
 
         UpdateLanguageChecks();

@@ -19,6 +19,8 @@ public sealed class AppHarness : IAsyncDisposable
 
     public AppHarness(Func<AppConfig, AppConfig>? configure = null)
     {
+        // Without a context the session raises its events at once, as on a plain thread.
+        SynchronizationContext.SetSynchronizationContext(null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestEnvironment.TempDirectory("lorbeza-data-"));
         Devices = TestEnvironment.TempDirectory("lorbeza-devices-");
         TestEnvironment.SpeechFile("one two three", Path.Combine(Devices, "Test Mic.wav"));

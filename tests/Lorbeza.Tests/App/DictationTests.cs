@@ -1,5 +1,6 @@
 using Lorbeza.App;
 using Lorbeza.Core;
+using Lorbeza.Service;
 
 namespace Lorbeza.Tests.App;
 
@@ -140,5 +141,34 @@ public class DictationTests
         var entry = Assert.Single(app.Controller.History.Recent(10));
         Assert.StartsWith(Path.Combine(AppConfig.DataDirectory, "Recordings"), entry.RecordingPath);
         Assert.InRange((await WavReader.ReadAsync(entry.RecordingPath)).Length, 16000 * 2, 16000 * 3);
+    }
+
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public readonly List<Action> Posted = new();
+
+        public override void Post(SendOrPostCallback callback, object? state) => Posted.Add(() => callback(state));
+    }
+
+    [Fact]
+    public void SessionEventsArriveOnTheContextThatBuiltTheSession()
+    {
+        var context = new QueueContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        DictationSession session;
+        try
+        {
+            session = new DictationSession(new Transcriber("python", "worker.py", new WorkerPreferences("model", "whisper", "en")),
+                new DictationSession.Options(new HotkeySpec(0x77, HotkeyModifiers.None), -1, 0, false, false, null, null, null,
+                    new Dictionary<string, HotkeySpec>(), false));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(null); }
+        var raw = new List<string>();
+        session.RawKeyPressed += raw.Add;
+
+        Assert.False(session.HandleKey('A', HotkeyModifiers.None, down: true));
+        Assert.Empty(raw);
+        Assert.Single(context.Posted)();
+        Assert.Equal(new[] { "a" }, raw);
     }
 }
