@@ -22,6 +22,7 @@ public sealed class WasapiCapture : IDisposable
 {
     private readonly object _sync = new();
     private readonly List<float> _pending = new();
+    private readonly MMDevice _device;
     private readonly NAudio.CoreAudioApi.WasapiCapture _capture;
     private readonly bool _loopback;
     private readonly ManualResetEventSlim _stopped = new();
@@ -36,10 +37,10 @@ public sealed class WasapiCapture : IDisposable
         var flow = loopback ? DataFlow.Render : DataFlow.Capture;
         var devices = enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active).ToList();
         if (devices.Count == 0) throw new DeviceInvalidatedException("Аудиоустройство не найдено");
-        var device = deviceIndex >= 0 && deviceIndex < devices.Count
+        _device = deviceIndex >= 0 && deviceIndex < devices.Count
             ? devices[deviceIndex]
             : enumerator.GetDefaultAudioEndpoint(flow, Role.Console);
-        _capture = loopback ? new WasapiLoopbackCapture(device) : new NAudio.CoreAudioApi.WasapiCapture(device);
+        _capture = loopback ? new WasapiLoopbackCapture(_device) : new NAudio.CoreAudioApi.WasapiCapture(_device);
         _capture.DataAvailable += OnDataAvailable;
         _capture.RecordingStopped += (_, args) =>
         {
@@ -57,28 +58,21 @@ public sealed class WasapiCapture : IDisposable
     }
 
     /// <summary>
-    /// Asks for 16 kHz mono float first; a device that refuses it is captured in its mix format
-    /// and converted here.
+    /// A microphone that takes 16 kHz mono float is captured in it; otherwise the mix format is
+    /// captured and converted here.
     /// </summary>
     public void Start()
     {
         var mix = _capture.WaveFormat;
-        var accepted = false;
-        if (!_loopback)
+        var desired = WaveFormat.CreateIeeeFloatWaveFormat(16_000, 1);
+        bool accepted;
+        using (var client = _device.AudioClient)
         {
-            _capture.WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(16_000, 1);
-            try
-            {
-                _capture.StartRecording();
-                accepted = true;
-            }
-            catch (Exception)
-            {
-                _capture.WaveFormat = mix;
-            }
+            accepted = !_loopback && client.IsFormatSupported(AudioClientShareMode.Shared, desired);
         }
         _plan = CaptureFormatNegotiator.PlanFor(mix.Channels, mix.SampleRate, IsFloat(mix), accepted);
-        if (!accepted) _capture.StartRecording();
+        if (accepted) _capture.WaveFormat = desired;
+        _capture.StartRecording();
     }
 
     /// <summary>Number of 16 kHz samples waiting to be collected.</summary>

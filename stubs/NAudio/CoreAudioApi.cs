@@ -23,13 +23,67 @@ public enum Role
     Console,
 }
 
+public enum AudioClientShareMode
+{
+    Shared,
+}
+
 public sealed class MMDevice
 {
-    internal MMDevice(string path) => FilePath = path;
+    private readonly Lazy<(WaveFormat Format, byte[] Data)> _file;
+
+    internal MMDevice(string path)
+    {
+        FilePath = path;
+        _file = new Lazy<(WaveFormat, byte[])>(Read);
+    }
 
     internal string FilePath { get; }
 
+    internal WaveFormat Format => _file.Value.Format;
+
+    internal byte[] Data => _file.Value.Data;
+
     public string FriendlyName => Path.GetFileNameWithoutExtension(FilePath);
+
+    public AudioClient AudioClient => new(this);
+
+    private (WaveFormat, byte[]) Read()
+    {
+        var bytes = File.ReadAllBytes(FilePath);
+        var format = new WaveFormat(16_000, 16, 1);
+        byte[] data = [];
+        var offset = 12;
+        while (offset + 8 <= bytes.Length)
+        {
+            var id = System.Text.Encoding.ASCII.GetString(bytes, offset, 4);
+            var size = Math.Min(BitConverter.ToInt32(bytes, offset + 4), bytes.Length - offset - 8);
+            if (id == "fmt ")
+            {
+                format = new WaveFormat(BitConverter.ToInt32(bytes, offset + 12), BitConverter.ToInt16(bytes, offset + 22), BitConverter.ToInt16(bytes, offset + 10));
+            }
+            else if (id == "data")
+            {
+                data = bytes.AsSpan(offset + 8, size).ToArray();
+            }
+            offset += 8 + size + (size & 1);
+        }
+        return (format, data);
+    }
+}
+
+/// <summary>A file device takes only its own format, like a shared-mode device without conversion.</summary>
+public sealed class AudioClient : IDisposable
+{
+    private readonly MMDevice _device;
+
+    internal AudioClient(MMDevice device) => _device = device;
+
+    public bool IsFormatSupported(AudioClientShareMode shareMode, WaveFormat desiredFormat) => desiredFormat.Equals(_device.Format);
+
+    public void Dispose()
+    {
+    }
 }
 
 public sealed class MMDeviceEnumerator : IDisposable
@@ -64,24 +118,8 @@ public class WasapiCapture : IDisposable
 
     public WasapiCapture(MMDevice device)
     {
-        var bytes = File.ReadAllBytes(device.FilePath);
-        var offset = 12;
-        _data = [];
-        _deviceFormat = new WaveFormat(16_000, 16, 1);
-        while (offset + 8 <= bytes.Length)
-        {
-            var id = System.Text.Encoding.ASCII.GetString(bytes, offset, 4);
-            var size = Math.Min(BitConverter.ToInt32(bytes, offset + 4), bytes.Length - offset - 8);
-            if (id == "fmt ")
-            {
-                _deviceFormat = new WaveFormat(BitConverter.ToInt32(bytes, offset + 12), BitConverter.ToInt16(bytes, offset + 22), BitConverter.ToInt16(bytes, offset + 10));
-            }
-            else if (id == "data")
-            {
-                _data = bytes.AsSpan(offset + 8, size).ToArray();
-            }
-            offset += 8 + size + (size & 1);
-        }
+        _deviceFormat = device.Format;
+        _data = device.Data;
         WaveFormat = _deviceFormat;
     }
 
@@ -90,7 +128,6 @@ public class WasapiCapture : IDisposable
     public event EventHandler<WaveInEventArgs>? DataAvailable;
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
 
-    /// <summary>Like a shared-mode device without conversion: only its own format is accepted.</summary>
     public void StartRecording()
     {
         if (!WaveFormat.Equals(_deviceFormat)) throw new NotSupportedException("Unsupported format");
