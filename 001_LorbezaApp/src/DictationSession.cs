@@ -296,12 +296,13 @@ public sealed class DictationSession : IAsyncDisposable
             if (TextProcessing.IsHallucination(text)) text = string.Empty;
             Raise(() => DictationFinished?.Invoke(new DictationResult(text, audio.Length / (double)SampleRate, recordingPath)));
             if (text.Length > 0) Raise(() => TextReady?.Invoke(text));
-            SetState("idle");
+            // A new recording may have started while this one was being recognised.
+            if (!IsRecording) SetState("idle");
         }
         catch (Exception error)
         {
             Raise(() => Notice?.Invoke("Ошибка распознавания: " + error.Message));
-            SetState("error");
+            if (!IsRecording) SetState("error");
         }
     }
 

@@ -25,7 +25,6 @@ public sealed class WasapiCapture : IDisposable
     private readonly MMDevice _device;
     private readonly NAudio.CoreAudioApi.WasapiCapture _capture;
     private readonly bool _loopback;
-    private readonly ManualResetEventSlim _stopped = new();
     private CaptureFormatPlan? _plan;
     private Exception? _failure;
 
@@ -45,7 +44,6 @@ public sealed class WasapiCapture : IDisposable
         _capture.RecordingStopped += (_, args) =>
         {
             lock (_sync) _failure ??= args.Exception;
-            _stopped.Set();
         };
     }
 
@@ -98,8 +96,6 @@ public sealed class WasapiCapture : IDisposable
     public float[] StopAndGetSamples()
     {
         _capture.StopRecording();
-        // The last buffers arrive before RecordingStopped.
-        _stopped.Wait(TimeSpan.FromSeconds(2));
         return CollectSamples();
     }
 
@@ -120,9 +116,5 @@ public sealed class WasapiCapture : IDisposable
         format.Encoding == WaveFormatEncoding.IeeeFloat
         || (format.Encoding == WaveFormatEncoding.Extensible && format.BitsPerSample == 32);
 
-    public void Dispose()
-    {
-        _capture.Dispose();
-        _stopped.Dispose();
-    }
+    public void Dispose() => _capture.Dispose();
 }

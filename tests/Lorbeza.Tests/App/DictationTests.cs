@@ -58,6 +58,17 @@ public class DictationTests
     }
 
     [Fact]
+    public async Task RecordingWithoutAMicrophoneEndsInDeviceLost()
+    {
+        await using var app = await AppHarness.StartAsync();
+        File.Delete(Path.Combine(app.Devices, "Test Mic.wav"));
+        app.Controller.StartRecording();
+        Assert.Equal("device_lost", app.Controller.State);
+        Assert.False(app.Controller.IsRecording);
+        Assert.StartsWith("Микрофон недоступен", app.Notices.Last());
+    }
+
+    [Fact]
     public async Task HotkeyHeldAndReleasedTranscribes()
     {
         await using var app = await AppHarness.StartAsync();
