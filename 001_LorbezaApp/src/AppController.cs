@@ -286,6 +286,7 @@ public sealed class AppController : IAsyncDisposable
         // and read from _config when used.
         bool sessionAffected =
             next.Hotkey != _config.Hotkey ||
+            next.HotkeyTapToggle != _config.HotkeyTapToggle ||
             next.CancelHotkey != _config.CancelHotkey ||
             next.ModeHotkey != _config.ModeHotkey ||
             !SameModeHotkeys(next.ModeHotkeys, _config.ModeHotkeys) ||
@@ -306,7 +307,8 @@ public sealed class AppController : IAsyncDisposable
             await DisposeSessionCoreAsync();
             // If the new hotkey does not parse, the old session is gone and none is created, so
             // IsReady becomes false.
-            if (HotkeySpec.TryParse(_config.Hotkey, out HotkeySpec? spec) && spec is not null)
+            if (LicenseGate.AllowsCore(Licenses.Current) &&
+                HotkeySpec.TryParse(_config.Hotkey, out HotkeySpec? spec) && spec is not null)
             {
                 _hotkey = spec;
                 CreateSession();
@@ -347,7 +349,7 @@ public sealed class AppController : IAsyncDisposable
         _config.Save();
         // Null when InitializeAsync never got as far as parsing the hotkey; then there is no
         // session to rebuild.
-        if (_hotkey is not null)
+        if (_hotkey is not null && LicenseGate.AllowsCore(Licenses.Current))
         {
             CreateSession();
             await ActivateSessionAsync();
@@ -556,6 +558,7 @@ public sealed class AppController : IAsyncDisposable
         if (_glossarySync is not null)
         {
             await _glossarySync.DisposeAsync();
+            _glossarySync = null;
         }
         await DisposeSessionCoreAsync();
     }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json;
 using Lorbeza.App;
 using Lorbeza.Core;
 using Lorbeza.Service;
@@ -7,7 +8,8 @@ namespace Lorbeza.Tests.App;
 
 /// <summary>
 /// An AppController as the shell builds it, over a fresh data directory, the real worker with the
-/// sherpa_onnx stand-in, and a stand-in microphone that says "one two three".
+/// sherpa_onnx stand-in, and a stand-in microphone that says "one two three". Unless told
+/// otherwise, the data directory holds a usable licence record, as after an accepted activation.
 /// </summary>
 public sealed class AppHarness : IAsyncDisposable
 {
@@ -17,17 +19,28 @@ public sealed class AppHarness : IAsyncDisposable
     public readonly List<string> Notices = new();
     public readonly TaskCompletionSource<string> Text = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    public AppHarness(Func<AppConfig, AppConfig>? configure = null)
+    public AppHarness(Func<AppConfig, AppConfig>? configure = null, bool licensed = true)
     {
         // Without a context the session raises its events at once, as on a plain thread.
         SynchronizationContext.SetSynchronizationContext(null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestEnvironment.TempDirectory("lorbeza-data-"));
+        if (licensed)
+        {
+            Directory.CreateDirectory(AppConfig.DataDirectory);
+            File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "license.json"), JsonSerializer.Serialize(
+                new LicenseInfo("ZVK-AB12-CD34-EF56", LicenseStatus.Active, DateTime.Now, "test record")
+                {
+                    UntilUtc = DateTime.UtcNow.AddDays(30),
+                    DeviceId = DeviceIdentity.Current,
+                    LastServerCheckUtc = DateTime.UtcNow,
+                }));
+        }
         Devices = TestEnvironment.TempDirectory("lorbeza-devices-");
         TestEnvironment.SpeechFile("one two three", Path.Combine(Devices, "Test Mic.wav"));
         Environment.SetEnvironmentVariable("LORBEZA_AUDIO_DEVICES", Devices);
         var config = new AppConfig(TestEnvironment.Python, TestEnvironment.MakeWhisperModel(),
             Path.Combine(AppContext.BaseDirectory, "Resources", "stt_worker.py"), "f8", "en", Paste: false,
-            ModeHotkeys: new Dictionary<string, string>());
+            ModeHotkeys: new Dictionary<string, string>(), LicenseEndpoint: "http://127.0.0.1:9/api/license");
         Config = configure?.Invoke(config) ?? config;
         Controller = new AppController(Config);
         Controller.StateChanged += state => { lock (States) States.Add(state); };
@@ -42,6 +55,8 @@ public sealed class AppHarness : IAsyncDisposable
     public static async Task<AppHarness> StartAsync(Func<AppConfig, AppConfig>? configure = null)
     {
         var harness = new AppHarness(configure);
+        // The shell initializes only behind the licence gate.
+        Assert.True(LicenseGate.AllowsCore(harness.Controller.Licenses.Current));
         await harness.Controller.InitializeAsync();
         Assert.Equal("idle", harness.Controller.State);
         return harness;

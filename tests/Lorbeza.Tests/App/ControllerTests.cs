@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Lorbeza.App;
 using Lorbeza.Core;
+using Lorbeza.Stubs;
 
 namespace Lorbeza.Tests.App;
 
@@ -84,5 +85,40 @@ public class ControllerTests
         Assert.Equal(("ru", "accuracy", true, true, true), (config.Language, config.DecodeMode, config.AiPolish, config.Paste, config.KeepRecordings));
         Assert.Equal("accurate", app.Controller.Modes.ActiveId);
         Assert.Equal(app.Config.ModelDirectory, config.ModelDirectory);
+    }
+
+    [Fact]
+    public async Task WithoutAUsableLicenceSavesAndLanguageSwitchesBuildNoSession()
+    {
+        using var cloud = new CloudStub();
+        await using var app = new AppHarness(licensed: false);
+        await app.Controller.Licenses.ActivateAsync("ZVK-AB12-CD34-EF56", cloud.LicenseEndpoint, new HttpClient());
+        Assert.False(LicenseGate.AllowsCore(app.Controller.Licenses.Current));
+
+        Assert.True(await app.Controller.ApplyConfigAsync(app.Controller.Config with { DecodeMode = "accuracy" }));
+        Assert.Equal("accuracy", AppConfig.Load()!.DecodeMode);
+        Assert.True(await app.Controller.SetLanguageAsync("ru"));
+        Assert.False(app.Controller.IsReady);
+
+        app.Controller.StartRecording();
+        await AppHarness.Speak();
+        app.Controller.StopRecording();
+        await Task.Delay(1000);
+        Assert.False(app.Text.Task.IsCompleted);
+        Assert.Empty(app.Controller.History.Recent(10));
+    }
+
+    [Fact]
+    public async Task AWithdrawnLicenceStopsTheCoreAndASecondDisposeDoesNothing()
+    {
+        await using var app = await AppHarness.StartAsync();
+        app.Controller.Licenses.Deactivate(app.Controller.Config.LicenseEndpoint, new HttpClient());
+        // As the shell does when the licence becomes unusable.
+        await app.Controller.DisposeAsync();
+
+        Assert.True(await app.Controller.SetLanguageAsync("ru"));
+        Assert.False(app.Controller.IsReady);
+        // As the tray's Exit does afterwards.
+        await app.Controller.DisposeAsync();
     }
 }

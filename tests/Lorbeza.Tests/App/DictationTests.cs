@@ -85,7 +85,8 @@ public class DictationTests
     [Fact]
     public async Task TapWithTapToggleRecordsUntilTheNextPress()
     {
-        await using var app = await AppHarness.StartAsync(config => config with { HotkeyTapToggle = true });
+        await using var app = await AppHarness.StartAsync();
+        Assert.True(await app.Controller.ApplyConfigAsync(app.Controller.Config with { HotkeyTapToggle = true }));
         app.Key(0x77, down: true);
         app.Key(0x77, down: false);
         Assert.True(app.Controller.IsRecording);
