@@ -25,7 +25,8 @@ public partial class DiagnosticsView : UserControl
         // The language argument is ignored. The whole config is refilled because the model-type
         // line includes the language.
         controller.LanguageChanged += _ => { FillConfig(); };
-        controller.LogAppended += RebuildLog;
+        // The log can grow on a pool thread, so the list is rebuilt on the UI thread.
+        controller.LogAppended += () => Dispatcher.BeginInvoke(RebuildLog);
         RebuildLog();
     }
 

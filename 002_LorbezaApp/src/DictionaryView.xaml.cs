@@ -21,7 +21,8 @@ public partial class DictionaryView : UserControl
     {
         // The list is rebuilt only from GlossaryStore.Entries. Add, Delete and Import write
         // through Save and never edit _entries directly.
-        GlossaryStore.Changed += Refresh;
+        // Cloud sync changes the glossary on a pool thread, so the list is refreshed on the UI thread.
+        GlossaryStore.Changed += () => Dispatcher.BeginInvoke(Refresh);
         Refresh();
     }
 

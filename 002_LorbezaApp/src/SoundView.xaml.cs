@@ -23,6 +23,9 @@ public partial class SoundView : UserControl
         _controller = controller;
         _microphones = new MicrophoneComboBinding(controller, MicCombo, false);
         VolumeSlider.ValueChanged += (_, _) => VolumeText.Text = $"{(int)VolumeSlider.Value}%";
+        VolumeSlider.ValueChanged += (_, _) => ApplyToConfig();
+        EffectsCheck.Checked += (_, _) => ApplyToConfig();
+        EffectsCheck.Unchecked += (_, _) => ApplyToConfig();
         Refresh();
     }
 
