@@ -12,6 +12,7 @@ import glob
 import json
 import os
 import sys
+import threading
 import wave
 
 import sherpa_onnx
@@ -91,9 +92,12 @@ def main():
         recognizers["greedy_search"] = build(args, "greedy_search")
     except Exception as error:
         emit({"type": "fatal", "message": "Model load failed: %s" % error})
-        # Waits for stdin to close, so the fatal line is read before the exit is seen.
-        sys.stdin.read()
-        return 1
+        # Waits a few seconds for stdin to close, so the fatal line is read before the exit is seen.
+        waiter = threading.Thread(target=sys.stdin.read, daemon=True)
+        waiter.start()
+        waiter.join(5)
+        # A reader still blocked on stdin can break a normal interpreter shutdown.
+        os._exit(1)
     emit({"type": "ready"})
 
     for line in sys.stdin:
@@ -111,10 +115,18 @@ def main():
                 recognizers[method] = build(args, method)
             recognizer = recognizers[method]
             rate, samples = read_wav(request["wav"])
-            stream = recognizer.create_stream()
-            stream.accept_waveform(rate, samples)
-            recognizer.decode_stream(stream)
-            emit({"type": "result", "id": request_id, "text": stream.result.text.strip()})
+            pieces = [samples]
+            if args.model_type == "whisper":
+                # Whisper decodes at most 30 seconds of a stream, so longer input goes in pieces.
+                step = 30 * rate
+                pieces = [samples[start:start + step] for start in range(0, len(samples), step)] or pieces
+            texts = []
+            for piece in pieces:
+                stream = recognizer.create_stream()
+                stream.accept_waveform(rate, piece)
+                recognizer.decode_stream(stream)
+                texts.append(stream.result.text.strip())
+            emit({"type": "result", "id": request_id, "text": " ".join(text for text in texts if text)})
         except Exception as error:
             if request_id is not None:
                 emit({"type": "error", "id": request_id, "message": str(error)})

@@ -34,11 +34,22 @@ public class TranscriberTests
     }
 
     [Fact]
-    public async Task WorkerThatCannotBuildItsRecogniserFailsThePendingRequest()
+    public async Task WorkerThatCannotBuildItsRecogniserFailsThePendingRequestAndExits()
     {
-        await using var transcriber = Create(model: TestEnvironment.TempDirectory());
+        var model = TestEnvironment.TempDirectory();
+        await using var transcriber = Create(model: model);
         var error = await Assert.ThrowsAsync<TranscriptionException>(() => transcriber.TranscribeAsync(new float[1600]));
         Assert.Contains("Model load failed", error.Message);
+
+        // The transcriber stays alive and never closes the worker's stdin.
+        bool WorkerRuns() => Directory.GetDirectories("/proc").Any(process =>
+        {
+            try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(model); }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
+        });
+        Assert.True(WorkerRuns());
+        await Lorbeza.Tests.App.AppHarness.Until(() => !WorkerRuns(), 15);
     }
 
     [Fact]
