@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text.Json;
 using Lorbeza.App;
 using Lorbeza.Core;
 using Lorbeza.Service;
@@ -24,23 +23,13 @@ public sealed class AppHarness : IAsyncDisposable
         // Without a context the session raises its events at once, as on a plain thread.
         SynchronizationContext.SetSynchronizationContext(null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestEnvironment.TempDirectory("lorbeza-data-"));
-        if (licensed)
-        {
-            Directory.CreateDirectory(AppConfig.DataDirectory);
-            File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "license.json"), JsonSerializer.Serialize(
-                new LicenseInfo("ZVK-AB12-CD34-EF56", LicenseStatus.Active, DateTime.Now, "test record")
-                {
-                    UntilUtc = DateTime.UtcNow.AddDays(30),
-                    DeviceId = DeviceIdentity.Current,
-                    LastServerCheckUtc = DateTime.UtcNow,
-                }));
-        }
+        if (licensed) LicenceTests.Cache(LicenceTests.CachedActive(DateTime.UtcNow.AddDays(30), DeviceIdentity.Current));
         Devices = TestEnvironment.TempDirectory("lorbeza-devices-");
         TestEnvironment.SpeechFile("one two three", Path.Combine(Devices, "Test Mic.wav"));
         Environment.SetEnvironmentVariable("LORBEZA_AUDIO_DEVICES", Devices);
         var config = new AppConfig(TestEnvironment.Python, TestEnvironment.MakeWhisperModel(),
             Path.Combine(AppContext.BaseDirectory, "Resources", "stt_worker.py"), "f8", "en", Paste: false,
-            ModeHotkeys: new Dictionary<string, string>(), LicenseEndpoint: "http://127.0.0.1:9/api/license");
+            ModeHotkeys: new Dictionary<string, string>(), LicenseEndpoint: LicenceTests.Unreachable);
         Config = configure?.Invoke(config) ?? config;
         Controller = new AppController(Config);
         Controller.StateChanged += state => { lock (States) States.Add(state); };

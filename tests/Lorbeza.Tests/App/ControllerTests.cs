@@ -92,7 +92,7 @@ public class ControllerTests
     {
         using var cloud = new CloudStub();
         await using var app = new AppHarness(licensed: false);
-        await app.Controller.Licenses.ActivateAsync("ZVK-AB12-CD34-EF56", cloud.LicenseEndpoint, new HttpClient());
+        await app.Controller.Licenses.ActivateAsync(LicenceTests.Key, cloud.LicenseEndpoint, new HttpClient());
         Assert.False(LicenseGate.AllowsCore(app.Controller.Licenses.Current));
 
         Assert.True(await app.Controller.ApplyConfigAsync(app.Controller.Config with { DecodeMode = "accuracy" }));

@@ -6,20 +6,20 @@ namespace Lorbeza.Tests.App;
 
 public class LicenceTests
 {
-    private const string Key = "ZVK-AB12-CD34-EF56";
-    private const string Unreachable = "http://127.0.0.1:9/api/license";
+    internal const string Key = "ZVK-AB12-CD34-EF56";
+    internal const string Unreachable = "http://127.0.0.1:9/api/license";
 
     public LicenceTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestEnvironment.TempDirectory("lorbeza-data-"));
 
     private static string LicensePath => Path.Combine(AppConfig.DataDirectory, "license.json");
 
-    private static void Cache(LicenseInfo info)
+    internal static void Cache(LicenseInfo info)
     {
         Directory.CreateDirectory(AppConfig.DataDirectory);
         File.WriteAllText(LicensePath, JsonSerializer.Serialize(info));
     }
 
-    private static LicenseInfo CachedActive(DateTime until, string deviceId) =>
+    internal static LicenseInfo CachedActive(DateTime until, string deviceId) =>
         new(Key, LicenseStatus.Active, DateTime.Now.AddDays(-30), "cached")
         {
             UntilUtc = until,
