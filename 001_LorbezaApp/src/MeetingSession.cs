@@ -193,7 +193,8 @@ public sealed class MeetingSession : IAsyncDisposable {
         _speech?.Stop();
         _speech?.Dispose();
         _speech = null;
-        _cts?.Cancel();
+        // A file simulation stops at once; a live capture first lets the pump transcribe the final flush.
+        if (Source == MeetingSourceKind.SimulationFile) _cts?.Cancel();
         // The timer goes first so no new drain tick adds samples during the final flush.
         _drainTimer?.Dispose();
         _drainTimer = null;
@@ -206,6 +207,7 @@ public sealed class MeetingSession : IAsyncDisposable {
             // After 30 seconds, shutdown carries on without the pump.
             try { await _pump.WaitAsync(TimeSpan.FromSeconds(30)); } catch (TimeoutException) { }
         }
+        _cts?.Cancel();
         _capture?.Dispose();
         _capture = null;
         if (_transcriber is not null) {

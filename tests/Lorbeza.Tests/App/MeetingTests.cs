@@ -48,6 +48,19 @@ public class MeetingTests
     }
 
     [Fact]
+    public async Task StoppingAMicrophoneRunCaptionsWhatFollowedTheLastSegment()
+    {
+        await using var app = new AppHarness();
+        await using var session = new MeetingSession();
+
+        await session.StartAsync(Options(MeetingSourceKind.Microphone), app.Config);
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        await session.StopAsync();
+
+        Assert.Contains(session.Captions, caption => caption.Original.Contains(AppHarness.Spoken));
+    }
+
+    [Fact]
     public async Task MissingSimulationFileThrows()
     {
         await using var app = new AppHarness();
