@@ -423,31 +423,40 @@ public sealed class AppController : IAsyncDisposable
             path = await ConvertToWavAsync(path)
                 ?? throw new TranscriptionException("Формат не поддержан без ffmpeg (нужен .wav PCM16)");
         }
-        float[] samples = await WavReader.ReadAsync(path);
-        // Ограничения длины применяются и к файлам.
-        if (samples.Length < 16000) // меньше секунды — распознавать нечего
+        float[] samples;
+        string text;
+        try
         {
-            throw new TranscriptionException("Файл слишком короткий");
-        }
-        // 16000 × 60 × 30 = 28,800,000 samples.
-        if (samples.Length > 16000.0 * 60 * 30) // больше 30 минут — не для локального worker
-        {
-            throw new TranscriptionException("Лимит 30 минут — файл слишком длинный");
-        }
-        // Whole seconds only, e.g. 40000 samples shows as 2 s.
-        AppendLog($"Распознаю файл: {Path.GetFileName(originalPath)} ({samples.Length / 16000} с)");
+            samples = await WavReader.ReadAsync(path);
+            // Ограничения длины применяются и к файлам.
+            if (samples.Length < 16000) // меньше секунды — распознавать нечего
+            {
+                throw new TranscriptionException("Файл слишком короткий");
+            }
+            // 16000 × 60 × 30 = 28,800,000 samples.
+            if (samples.Length > 16000.0 * 60 * 30) // больше 30 минут — не для локального worker
+            {
+                throw new TranscriptionException("Лимит 30 минут — файл слишком длинный");
+            }
+            // Whole seconds only, e.g. 40000 samples shows as 2 s.
+            AppendLog($"Распознаю файл: {Path.GetFileName(originalPath)} ({samples.Length / 16000} с)");
 
-        string text = await _transcriber.TranscribeAsync(samples);
+            text = await _transcriber.TranscribeAsync(samples);
+        }
+        finally
+        {
+            // Only the temporary file made by the conversion is deleted, never the user's file,
+            // whether or not recognition succeeded.
+            if (!string.Equals(path, originalPath, StringComparison.OrdinalIgnoreCase))
+            {
+                try { File.Delete(path); } catch (IOException) { }
+            }
+        }
         int replaced = 0;
         text = GlossaryStore.Apply(text, out replaced);
         if (replaced > 0)
         {
             AppendLog($"Глоссарий: {replaced} замен");
-        }
-        // Only the temporary file made by the conversion is deleted, never the user's file.
-        if (!string.Equals(path, originalPath, StringComparison.OrdinalIgnoreCase))
-        {
-            try { File.Delete(path); } catch (IOException) { }
         }
         // Empty text returns before history and statistics, so a silent file leaves no trace.
         if (string.IsNullOrWhiteSpace(text))
@@ -492,8 +501,11 @@ public sealed class AppController : IAsyncDisposable
         Task<string> errors = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
         await errors;
-        // Success needs both a zero exit code and the output file.
-        return process.ExitCode == 0 && File.Exists(temp) ? temp : null;
+        // Success needs both a zero exit code and the output file; a failed run's partial file is
+        // deleted.
+        if (process.ExitCode == 0 && File.Exists(temp)) return temp;
+        try { File.Delete(temp); } catch (IOException) { }
+        return null;
     }
 
     /// <summary>
@@ -648,23 +660,21 @@ public sealed class AppController : IAsyncDisposable
                 if (_config.AiPolish && !string.IsNullOrWhiteSpace(snapshot))
                 {
                     // Polishing runs after the paste so a slow model cannot delay the inserted
-                    // text; its failures are ignored.
-                    _ = Task.Run(async () =>
+                    // text; its failures are ignored. It continues on the handler's thread, so
+                    // the log is appended there.
+                    try
                     {
-                        try
+                        string polished = await _polisher.TryPolishAsync(snapshot, _config.OllamaUrl);
+                        if (!string.IsNullOrWhiteSpace(polished) &&
+                            !string.Equals(polished, snapshot, StringComparison.Ordinal))
                         {
-                            string polished = await _polisher.TryPolishAsync(snapshot, _config.OllamaUrl);
-                            if (!string.IsNullOrWhiteSpace(polished) &&
-                                !string.Equals(polished, snapshot, StringComparison.Ordinal))
-                            {
-                                AppendLog("Lorbeza Text: применена полировка (в буфере обмена)");
-                                // The polished text replaces the clipboard only, not the pasted
-                                // text.
-                                try { ClipboardPaste.SetText(polished); } catch { }
-                            }
+                            AppendLog("Lorbeza Text: применена полировка (в буфере обмена)");
+                            // The polished text replaces the clipboard only, not the pasted
+                            // text.
+                            try { ClipboardPaste.SetText(polished); } catch { }
                         }
-                        catch { }
-                    });
+                    }
+                    catch { }
                 }
             }
             catch (Exception e)

@@ -192,6 +192,7 @@ public static class GlossaryStore
             }
         }
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
         return new();
     }
 
@@ -266,7 +267,8 @@ public sealed class GlossarySyncService : IAsyncDisposable
 
     int _version;
     bool _dirty;
-    bool _applyingRemote;
+    int _edits;
+    int _applyingRemoteThread;
 
     public GlossarySyncService(
         Func<string?> credential,
@@ -344,6 +346,7 @@ public sealed class GlossarySyncService : IAsyncDisposable
                 LastError = "Облачная версия изменилась на другом устройстве. Локальные пары сохранены; конфликт не перезаписан.";
                 return;
             }
+            var edits = _edits;
             var accepted = await RequestAsync(HttpMethod.Put, key, remote.Version, cancellationToken).ConfigureAwait(false);
             if (accepted == null)
             {
@@ -360,7 +363,8 @@ public sealed class GlossarySyncService : IAsyncDisposable
                 return;
             }
             _version = accepted.Version;
-            _dirty = false;
+            // An edit made while the push was under way stays dirty for the next sync.
+            _dirty = edits != _edits;
             SaveState();
             State = GlossarySyncState.Ready;
             LastError = null;
@@ -418,7 +422,7 @@ public sealed class GlossarySyncService : IAsyncDisposable
             return new SyncPayload
             {
                 Version = root.GetProperty("version").GetInt32(),
-                UpdatedAt = root.TryGetProperty("updated_at", out var updated) ? updated.GetDateTime() : null,
+                UpdatedAt = root.TryGetProperty("updated_at", out var updated) && updated.ValueKind != System.Text.Json.JsonValueKind.Null ? updated.GetDateTime() : null,
                 Entries = root.GetProperty("entries").EnumerateArray().Select(item => new SyncEntry
                 {
                     From = item.GetProperty("from").GetString() ?? string.Empty,
@@ -434,9 +438,11 @@ public sealed class GlossarySyncService : IAsyncDisposable
 
     void ApplyRemote(SyncPayload remote)
     {
-        // GlossaryStore.Save raises Changed synchronously on this thread. This flag makes
-        // LocalChanged ignore it, so adopting the server copy isn't marked dirty and pushed back.
-        _applyingRemote = true;
+        // GlossaryStore.Save raises Changed synchronously on this thread. LocalChanged ignores it
+        // there, so adopting the server copy isn't marked dirty and pushed back; an edit made on
+        // another thread meanwhile still counts.
+        _applyingRemoteThread = Environment.CurrentManagedThreadId;
+        var edits = _edits;
         try
         {
             Directory.CreateDirectory(_stateDirectory);
@@ -450,17 +456,18 @@ public sealed class GlossarySyncService : IAsyncDisposable
             // Version and flag change only after the write returned. If it throws, the next sync
             // tries again.
             _version = remote.Version;
-            _dirty = false;
+            _dirty = edits != _edits;
             SaveState();
         }
-        finally { _applyingRemote = false; }
+        finally { _applyingRemoteThread = 0; }
     }
 
     void LocalChanged()
     {
-        if (_applyingRemote) return;
+        if (_applyingRemoteThread == Environment.CurrentManagedThreadId) return;
         // The flag is persisted before any network call, so an edit made offline survives a
         // restart.
+        Interlocked.Increment(ref _edits);
         _dirty = true;
         SaveState();
         _ = Task.Run(async () =>

@@ -25,9 +25,10 @@ public sealed class MeetingSpeech : IDisposable {
         _language = language;
         Interlocked.Increment(ref _generation);
         while (_queue.TryTake(out _)) { }
-        _queue.Add(text);
-        // Stop runs after the add, so the pump moves straight on to the new phrase.
+        // Stop runs before the add, so it interrupts the old phrase and never the new one that an
+        // idle pump picks up at once.
         _backend.Stop();
+        _queue.Add(text);
     }
 
     void Pump() {

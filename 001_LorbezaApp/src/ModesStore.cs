@@ -11,9 +11,11 @@ public sealed class ModesStore
 {
     private List<DictationMode> _modes = [];
     private string _activeId = "default";
+    private bool _customUnread;
 
     private static string ModesPath => Path.Combine(AppConfig.DataDirectory, "modes.json");
     private static string ActivePath => Path.Combine(AppConfig.DataDirectory, "active_mode.json");
+    private static string UnreadPath => Path.Combine(AppConfig.DataDirectory, "modes-unreadable.json");
 
     public IReadOnlyList<DictationMode> Modes => _modes;
     public string ActiveId => _activeId;
@@ -26,13 +28,15 @@ public sealed class ModesStore
         _modes = [.. DictationMode.Presets];
         try
         {
-            if (File.Exists(ModesPath))
+            _customUnread = File.Exists(ModesPath);
+            if (_customUnread)
             {
                 var custom = JsonSerializer.Deserialize<List<DictationMode>>(File.ReadAllText(ModesPath));
                 if (custom is not null)
                 {
                     _modes = [.. _modes, .. custom.Where(mode => !mode.Builtin)];
                 }
+                _customUnread = false;
             }
             if (File.Exists(ActivePath))
             {
@@ -97,6 +101,9 @@ public sealed class ModesStore
         try
         {
             Directory.CreateDirectory(AppConfig.DataDirectory);
+            // A modes file that could not be read is kept aside, not overwritten, so its modes
+            // are not lost.
+            if (_customUnread) { File.Copy(ModesPath, UnreadPath, true); _customUnread = false; }
             var custom = _modes.Where(mode => !mode.Builtin).ToList();
             File.WriteAllText(ModesPath, JsonSerializer.Serialize(custom, new JsonSerializerOptions { WriteIndented = true }));
         }

@@ -79,6 +79,60 @@ public class GlossaryTests
         Assert.DoesNotContain("Python", server);
     }
 
+    /// <summary>Runs a step once the cloud's reply is in, before the service reads it.</summary>
+    private sealed class AfterReply(Func<HttpRequestMessage, HttpResponseMessage, Task> step) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            await step(request, response);
+            return response;
+        }
+    }
+
+    [Fact]
+    public async Task SyncKeepsEditsMadeWhileItRunsAndTakesAReplyWithoutAnUpdateTime()
+    {
+        using var cloud = new CloudStub();
+        GlossaryStore.Save([]);
+        await PutAsOtherDevice(cloud, 0, "кубер", "Kubernetes");
+        bool editDuringPush = false;
+        using var http = new HttpClient(new AfterReply(async (request, response) =>
+        {
+            var json = await response.Content.ReadAsStringAsync();
+            response.Content = new StringContent(System.Text.RegularExpressions.Regex.Replace(json, "\"updated_at\":\"[^\"]*\"", "\"updated_at\":null"));
+            if (editDuringPush && request.Method == HttpMethod.Put)
+            {
+                editDuringPush = false;
+                GlossaryStore.Save([.. GlossaryStore.Entries, new GlossaryEntry("джира", "Jira")]);
+            }
+        }));
+        await using var sync = new GlossarySyncService(() => Key, new Uri(cloud.Url + "/api/glossary"), http, AppConfig.DataDirectory);
+
+        // While the server copy is written, the user saves an edit on another thread.
+        int changes = 0;
+        void EditElsewhere()
+        {
+            if (Interlocked.Increment(ref changes) != 1) return;
+            var user = new Thread(() => GlossaryStore.Save([.. GlossaryStore.Entries, new GlossaryEntry("гит хаб", "GitHub")]));
+            user.Start();
+            user.Join();
+        }
+        GlossaryStore.Changed += EditElsewhere;
+        try { await sync.SyncOnceAsync(); }
+        finally { GlossaryStore.Changed -= EditElsewhere; }
+        Assert.Equal((GlossarySyncState.Ready, 1, true), (sync.State, sync.Version, sync.Dirty));
+        Assert.Equal(new[] { new GlossaryEntry("кубер", "Kubernetes"), new GlossaryEntry("гит хаб", "GitHub") }, GlossaryStore.Entries);
+
+        // An edit made after the push was sent stays dirty and goes with the next sync.
+        editDuringPush = true;
+        await sync.SyncOnceAsync();
+        Assert.Equal((GlossarySyncState.Ready, 2, true), (sync.State, sync.Version, sync.Dirty));
+        await sync.SyncOnceAsync();
+        Assert.Equal((GlossarySyncState.Ready, 3, false), (sync.State, sync.Version, sync.Dirty));
+        Assert.Contains("Jira", await ServerCopy(cloud));
+    }
+
     [Fact]
     public async Task SyncWithoutKeyOrServerIsOffline()
     {

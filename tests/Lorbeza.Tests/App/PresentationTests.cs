@@ -43,16 +43,26 @@ public class PresentationTests
     private sealed class RecordingBackend : IMeetingSpeechBackend
     {
         public readonly List<string> Spoken = new();
+        public readonly List<string> Interrupted = new();
         public readonly ManualResetEventSlim Gate = new();
         public int Stops;
+        private volatile string? _speaking;
 
         public void Speak(string text, string language)
         {
             lock (Spoken) Spoken.Add($"{language}:{text}");
+            _speaking = text;
             Gate.Wait(TimeSpan.FromSeconds(5));
+            _speaking = null;
         }
 
-        public void Stop() => Interlocked.Increment(ref Stops);
+        public void Stop()
+        {
+            // Gives an idle pump time to start a phrase that this stop would cut short.
+            Thread.Sleep(100);
+            if (_speaking is { } phrase) lock (Interrupted) Interrupted.Add(phrase);
+            Interlocked.Increment(ref Stops);
+        }
 
         public void Dispose()
         {
@@ -67,6 +77,7 @@ public class PresentationTests
         {
             speech.Speak("first", "ru");
             await AppHarness.Until(() => backend.Spoken.Count == 1);
+            Assert.Empty(backend.Interrupted);
             speech.Speak("second", "en");
             speech.Speak("third", "en");
             speech.Speak(" ", "en");

@@ -75,6 +75,13 @@ public class StoreTests
         afterDelete.Load();
         Assert.DoesNotContain(afterDelete.Modes, mode => mode.Id == "notes");
         Assert.Equal("default", afterDelete.ActiveId);
+
+        // A modes file that can't be read is kept aside when the next save replaces it.
+        File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "modes.json"), "[{\"Id\":\"memo\",");
+        var unreadable = new ModesStore();
+        unreadable.Load();
+        unreadable.Upsert(custom);
+        Assert.Equal("[{\"Id\":\"memo\",", File.ReadAllText(Path.Combine(AppConfig.DataDirectory, "modes-unreadable.json")));
     }
 
     [Fact]
