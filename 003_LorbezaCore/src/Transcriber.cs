@@ -69,6 +69,14 @@ public sealed class Transcriber : IAsyncDisposable
         {
             // Returns at once while Starting, so requests queue until the worker reports Ready.
             if (_state is WorkerState.Starting or WorkerState.Ready) return Task.CompletedTask;
+            // A worker that reported fatal still runs until it exits by itself; it is ended before
+            // a new one takes its place.
+            if (_process is not null)
+            {
+                try { if (!_process.HasExited) _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                _process.Dispose();
+                _process = null;
+            }
             var startInfo = new ProcessStartInfo
             {
                 FileName = _pythonPath,
@@ -101,7 +109,7 @@ public sealed class Transcriber : IAsyncDisposable
             process.OutputDataReceived += (_, eventArgs) => { if (eventArgs.Data is not null) HandleLine(eventArgs.Data); };
             // Stderr is read and discarded so a full pipe cannot stall the worker.
             process.ErrorDataReceived += (_, _) => { };
-            process.Exited += (_, _) => HandleDeath(new TranscriptionException("Worker unavailable"));
+            process.Exited += (_, _) => HandleDeath(process, new TranscriptionException("Worker unavailable"));
             try
             {
                 process.Start();
@@ -242,17 +250,18 @@ public sealed class Transcriber : IAsyncDisposable
         while (_queue.Count > 0) _queue.Dequeue().Completion.TrySetException(error);
     }
 
-    private void HandleDeath(Exception error)
+    private void HandleDeath(Process process, Exception error)
     {
         lock (_sync)
         {
-            // The Exited event from a process killed by StopAsync finds Stopped here and does
-            // nothing.
-            if (_state == WorkerState.Stopped) return;
+            // The Exited event from a process killed by StopAsync finds Stopped here, and one from
+            // a worker already replaced finds another process; both do nothing.
+            if (_state == WorkerState.Stopped || _process != process) return;
             _state = WorkerState.Stopped;
             _process = null;
             FailAll(error);
         }
+        process.Dispose();
     }
 
     public async Task StopAsync()

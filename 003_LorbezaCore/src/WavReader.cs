@@ -21,9 +21,10 @@ public static class WavReader
             if (id == "data")
             {
                 var start = offset + 8;
-                // The declared size is clamped to the bytes present, so a truncated file yields
-                // what exists. It is divided by 2 for 16-bit samples.
-                var count = Math.Min(size, bytes.Length - start) / 2;
+                // The declared size is read unsigned and clamped to the bytes present, so a truncated
+                // file, or one whose size is the all-ones "unknown" marker, yields what exists. It is
+                // divided by 2 for 16-bit samples.
+                var count = (int)Math.Min((uint)size, (uint)(bytes.Length - start)) / 2;
                 var pcm = new float[count];
                 // Scales to [-1, 1): -32768 maps to -1.0.
                 for (var index = 0; index < count; index++) pcm[index] = BitConverter.ToInt16(bytes, start + index * 2) / 32768f;

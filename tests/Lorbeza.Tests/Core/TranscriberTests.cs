@@ -42,14 +42,25 @@ public class TranscriberTests
         Assert.Contains("Model load failed", error.Message);
 
         // The transcriber stays alive and never closes the worker's stdin.
-        bool WorkerRuns() => Directory.GetDirectories("/proc").Any(process =>
+        int Workers() => Directory.GetDirectories("/proc").Count(process =>
         {
             try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(model); }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
         });
-        Assert.True(WorkerRuns());
-        await Lorbeza.Tests.App.AppHarness.Until(() => !WorkerRuns(), 15);
+        Assert.Equal(1, Workers());
+        await Lorbeza.Tests.App.AppHarness.Until(() => Workers() == 0, 15);
+
+        // A request right after a fatal report gets a new worker in place of the failed one, and
+        // the failed one's exit leaves the new one in the transcriber's hands.
+        await using var retry = Create(model: model);
+        await Assert.ThrowsAsync<TranscriptionException>(() => retry.TranscribeAsync(new float[1600]));
+        TestEnvironment.MakeWhisperModel(Path.GetDirectoryName(model), Path.GetFileName(model));
+        Assert.Equal("yes", await retry.TranscribeAsync(await TestEnvironment.SpeechAsync("yes")));
+        await Task.Delay(TimeSpan.FromSeconds(6));
+        Assert.Equal(1, Workers());
+        await retry.DisposeAsync();
+        await Lorbeza.Tests.App.AppHarness.Until(() => Workers() == 0, 5);
     }
 
     [Fact]
