@@ -134,9 +134,17 @@ public partial class DictationView : UserControl
         // A ToggleButton flips its own IsChecked on click. Syncing both here keeps them mutually
         // exclusive before the await.
         SyncLanguageChecks(code);
-        if (await _controller.SetLanguageAsync(code))
+        try
         {
-            UpdateModelLine();
+            if (await _controller.SetLanguageAsync(code))
+            {
+                UpdateModelLine();
+            }
+        }
+        finally
+        {
+            // A refused or failed switch leaves the active language, so the toggles show it again.
+            SyncLanguageChecks(_controller.Config.Language);
         }
     }
 

@@ -21,6 +21,9 @@ public sealed class WaveformControl : FrameworkElement
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
+        // A recycled control drops the previous entry's bars, even when the new one has none.
+        _buckets = Array.Empty<float>();
+        InvalidateVisual();
         if (e.NewValue is not HistoryEntry entry || entry.RecordingPath is not { } path || !File.Exists(path))
             return;
         // The file is read off the UI thread; the buckets are assigned and the redraw is requested
@@ -30,6 +33,8 @@ public sealed class WaveformControl : FrameworkElement
             var buckets = ReadBuckets(path, 64);
             Dispatcher.BeginInvoke(() =>
             {
+                // A read that finishes after the data context has moved on is dropped.
+                if (!ReferenceEquals(DataContext, entry)) return;
                 _buckets = buckets;
                 InvalidateVisual();
             });
