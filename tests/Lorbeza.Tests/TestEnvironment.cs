@@ -16,7 +16,7 @@ public static class TestEnvironment
 
     public static readonly string RepoRoot = FindRepoRoot();
 
-    public static string WorkerPath => Path.Combine(RepoRoot, "001_LorbezaApp", "Resources", "stt_worker.py");
+    public static string WorkerPath => Path.Combine(RepoRoot, "Lorbeza.App", "Resources", "stt_worker.py");
 
     [ModuleInitializer]
     internal static void Initialize()
