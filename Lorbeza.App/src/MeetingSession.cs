@@ -51,13 +51,13 @@ public sealed class MeetingSession : IAsyncDisposable {
         }
 
         RaiseStatus("Подключаю распознавание…");
-        var session = new WorkerPreferences(
+        var preferences = new WorkerPreferences(
             config.ModelDirectory,
             ModelCatalog.DetectModelType(config.ModelDirectory) ?? "nemo",
             options.Language,
             config.DecodeMode,
             GlossaryStore.BuildHotwordsFile(new DirectoryInfo(config.ModelDirectory.TrimEnd(Path.DirectorySeparatorChar)).Name));
-        _transcriber = new Transcriber(config.PythonPath, config.WorkerPath, session);
+        _transcriber = new Transcriber(config.PythonPath, config.WorkerPath, preferences);
         _chunks = new BlockingCollection<float[]>();
         _pump = Task.Run(() => PumpAsync(options, _cts.Token));
 
@@ -110,21 +110,21 @@ public sealed class MeetingSession : IAsyncDisposable {
     }
 
     void FlushPending(bool force) {
-        var out_ = new List<float[]>();
+        var ready = new List<float[]>();
         lock (_sync) {
             // Only whole six-second segments of 96000 samples leave the buffer on a normal drain.
             while (_pending.Count >= SampleRate * ChunkSeconds) {
-                out_.Add([.._pending.GetRange(0, SampleRate * ChunkSeconds)]);
+                ready.Add([.._pending.GetRange(0, SampleRate * ChunkSeconds)]);
                 _pending.RemoveRange(0, SampleRate * ChunkSeconds);
             }
             // A forced flush sends a remainder of at least one second. A shorter remainder stays
             // in the buffer.
             if (force && _pending.Count >= SampleRate && _chunks is { IsAddingCompleted: false }) {
-                out_.Add([.._pending]);
+                ready.Add([.._pending]);
                 _pending.Clear();
             }
         }
-        foreach (var slice in out_) {
+        foreach (var slice in ready) {
             // Slices are added outside the lock, so the queue state is checked again.
             if (_chunks is { IsAddingCompleted: false }) {
                 _chunks.Add(slice);
@@ -162,7 +162,7 @@ public sealed class MeetingSession : IAsyncDisposable {
                     if (translateResult is not null) {
                         (translated, translateMs) = translateResult.Value;
                         if (!string.IsNullOrWhiteSpace(translated)) {
-                            _speech?.Speak(translated!, options.TranslateTo);
+                            _speech?.Speak(translated, options.TranslateTo);
                         }
                     }
                 }
