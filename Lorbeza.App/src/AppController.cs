@@ -452,8 +452,7 @@ public sealed class AppController : IAsyncDisposable
                 try { File.Delete(path); } catch (IOException) { }
             }
         }
-        int replaced = 0;
-        text = GlossaryStore.Apply(text, out replaced);
+        text = GlossaryStore.Apply(text, out int replaced);
         if (replaced > 0)
         {
             AppendLog($"Глоссарий: {replaced} замен");

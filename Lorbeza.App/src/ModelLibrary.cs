@@ -219,7 +219,7 @@ public sealed class ModelLibrary
         await using var source = await Http.GetStreamAsync(spec.Url, cancellationToken);
         await using var target = File.Create(destination);
         var buffer = new byte[81920];
-        var total = (long)spec.SizeMb * 1024 * 1024;
+        var total = spec.SizeMb * 1024 * 1024;
         long copied = 0;
         int read;
         while ((read = await source.ReadAsync(buffer.AsMemory(0, buffer.Length), cancellationToken)) > 0)

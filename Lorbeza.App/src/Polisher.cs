@@ -49,8 +49,7 @@ public sealed class Polisher : IDisposable
                 return null;
             }
 
-            var candidate = polished.Trim();
-            return AIPolishGuard.Sane(candidate, text) ?? text;
+            return AIPolishGuard.Sane(polished.Trim(), text) ?? text;
         }
         catch (HttpRequestException)
         {

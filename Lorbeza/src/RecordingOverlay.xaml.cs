@@ -26,11 +26,7 @@ public partial class RecordingOverlay : Window
         InitializeComponent();
         // A 200 ms tick keeps the shown seconds at most a fifth of a second behind the real time.
         _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-        _timer.Tick += (_, _) =>
-        {
-            var text = ElapsedTimeFormatter.Format((DateTime.Now - _startedAt).TotalSeconds);
-            ExpandedTimer.Text = text;
-        };
+        _timer.Tick += (_, _) => ExpandedTimer.Text = ElapsedTimeFormatter.Format((DateTime.Now - _startedAt).TotalSeconds);
         ApplyLayout();
         ShowOverlay();
     }

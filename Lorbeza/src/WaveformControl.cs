@@ -82,7 +82,7 @@ public sealed class WaveformControl : FrameworkElement
                 int size = BitConverter.ToInt32(data, idx + 4);
                 if (idx + 8 + size > data.Length)
                     break;
-                if (data[idx] == (byte)'d' && data[idx + 1] == (byte)'a' && data[idx + 2] == (byte)'t' && data[idx + 3] == (byte)'a')
+                if (data[idx] == 'd' && data[idx + 1] == 'a' && data[idx + 2] == 't' && data[idx + 3] == 'a')
                 {
                     idx += 8;
                     // Samples per channel, and only the first channel of each frame is read.
