@@ -10,7 +10,7 @@ namespace Lorbeza.App;
 public sealed class ModesStore
 {
     private List<DictationMode> _modes = [];
-    private string _activeId = "default";
+    private string _activeId = DictationMode.DefaultId;
     private bool _customUnread;
 
     private static string ModesPath => Path.Combine(AppConfig.DataDirectory, "modes.json");
@@ -52,7 +52,7 @@ public sealed class ModesStore
 
         if (_modes.All(mode => mode.Id != _activeId))
         {
-            _activeId = "default";
+            _activeId = DictationMode.DefaultId;
         }
 
         Changed?.Invoke();
@@ -89,7 +89,7 @@ public sealed class ModesStore
         var mode = _modes.FirstOrDefault(existing => existing.Id == id);
         if (mode is null || mode.Builtin) { return false; }
         _modes.Remove(mode);
-        if (_activeId == id) { _activeId = "default"; }
+        if (_activeId == id) { _activeId = DictationMode.DefaultId; }
         SaveCustom();
         SaveActive();
         Changed?.Invoke();

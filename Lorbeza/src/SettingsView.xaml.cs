@@ -64,8 +64,8 @@ public partial class SettingsView : UserControl
             : "0";
         PolishCheck.IsChecked = config.AiPolish;
         OllamaUrlBox.Text = config.OllamaUrl;
-        // A non-positive rate shows as 200, the same fallback Save uses.
-        TypingWpmBox.Text = config.TypingWpm > 0 ? config.TypingWpm.ToString() : "200";
+        // A non-positive rate shows as DefaultTypingWpm, the same fallback Save uses.
+        TypingWpmBox.Text = config.TypingWpm > 0 ? config.TypingWpm.ToString() : StatsCalculator.DefaultTypingWpm.ToString();
         NoticeText.Text = string.Empty;
     }
 
@@ -311,7 +311,7 @@ public partial class SettingsView : UserControl
         // Unparsable or negative input becomes 0, which the label defines as no limit.
         var seconds = double.TryParse(MaxSecondsBox.Text, out var parsedSeconds) && parsedSeconds >= 0
             ? parsedSeconds : 0;
-        var wpm = int.TryParse(TypingWpmBox.Text, out var parsedWpm) && parsedWpm > 0 ? parsedWpm : 200;
+        var wpm = int.TryParse(TypingWpmBox.Text, out var parsedWpm) && parsedWpm > 0 ? parsedWpm : StatsCalculator.DefaultTypingWpm;
         // The with-expression builds a new config record. Nothing is applied until
         // ApplyConfigAsync accepts it.
         var updated = _controller.Config with
