@@ -4,7 +4,7 @@ using System.Text;
 namespace Lorbeza.Core;
 
 /// <summary>
-/// v1.3 device ID — a 32-char hex SHA-256 prefix of the machine-identity components joined by <c>'\n'</c>. Pure
+/// Device ID — a 32-char hex SHA-256 prefix of the machine-identity components joined by <c>'\n'</c>. Pure
 /// composition so the hashing + validation surface is testable here without the Windows-only machine-identity
 /// reader that feeds it in production.
 /// </summary>
